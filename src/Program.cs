@@ -263,9 +263,7 @@ namespace TerrariaTileGen
 
         static string DirectoryOfFile(string path)
         {
-            // Expects a backslash-separated path. A path with no backslash makes LastIndexOf
-            // return -1, and Substring then throws.
-            return path.Substring(0, path.LastIndexOf("\\"));
+            return Path.GetDirectoryName(path);
         }
     }
 }
