@@ -59,13 +59,13 @@ namespace TerrariaTileGen
         static void Main(string[] args)
         {
             wall = true;
-            WallMain();
+            WallMain(args);
         }
 
-        static void WallMain()
+        static void WallMain(string[] args)
         {
             Console.Title = "Terraria Wall Generation Util";
-            varientImage = GetImage(null, "Select Varients");
+            varientImage = GetImage(args, "Select Varients");
 
             if (varientImage == null)
                 return;
