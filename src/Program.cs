@@ -186,7 +186,8 @@ namespace TerrariaTileGen
             {
                 if (File.Exists(args[0]))
                 {
-                    return Png.Open(File.OpenRead(args[0]));
+                    using (var stream = File.OpenRead(args[0]))
+                        return Png.Open(stream);
                 }
                 Error("Could not find file at path: " + args[0]);
             }
@@ -208,7 +209,8 @@ namespace TerrariaTileGen
                     varientPath = DirectoryOfFile(openFile.FileName);
                 }
 
-                return Png.Open(File.OpenRead(openFile.FileName));
+                using (var stream = File.OpenRead(openFile.FileName))
+                    return Png.Open(stream);
             }
             return null;
         }
