@@ -88,7 +88,8 @@ namespace TerrariaTileGen
                     return;
             }
 
-            if (varientImage.Width != 52 && varientImage.Width != 104)
+            // The width must match the height: 52 for 16-pixel variants, 104 for 32-pixel ones.
+            if (varientImage.Width != 104 / sourceScale)
             {
                 Error(
                 "The image for varients should be 3 16x16 2 pixel spaced, " +
