@@ -88,7 +88,9 @@ namespace TerrariaTileGen.Tests
             string output = Run("", "Select Varients", variants, "Select Style", "plain.png", "Save Image", "sheet.png");
 
             Assert.Contains("Succsess!", output);
-            Png sheet = Png.Open(File.OpenRead(Path.Combine(Path.GetDirectoryName(variants), "sheet.png")));
+            Png sheet;
+            using (var stream = File.OpenRead(Path.Combine(Path.GetDirectoryName(variants), "sheet.png")))
+                sheet = Png.Open(stream);
             Assert.Equal(467, sheet.Width);
             Assert.Equal(180, sheet.Height);
             // Tile column, row and the variant that varientOrder picks there.
